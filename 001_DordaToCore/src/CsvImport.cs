@@ -67,10 +67,9 @@ public sealed class CsvImporter
 
         var headers = all[0].Select(h => h.Trim()).ToArray();
         var lower = headers.Select(h => h.ToLowerInvariant()).ToArray();
-        // The first format with any one heading in common wins, so the order of Formats decides. A
-        // file with only "url" and "password" reports LastPass, and one with none of these
-        // headings falls back to "CSV".
-        importer.FormatName = Formats.FirstOrDefault(f => f.Signature.Any(lower.Contains)).Format ?? "CSV";
+        // The first format whose headings are all present wins, so the most specific signature is
+        // listed first. A file that holds no whole signature falls back to "CSV".
+        importer.FormatName = Formats.FirstOrDefault(f => f.Signature.All(lower.Contains)).Format ?? "CSV";
 
         for (var i = 0; i < headers.Length; i++)
         {

@@ -4,19 +4,6 @@ namespace DordaTo.Core;
 /// <summary>How a stored password measures up.</summary>
 public sealed record StrengthResult(int Score, string Label, double Bits);
 
-/// <summary>The security problems a stored login can have.</summary>
-[Flags]
-public enum HealthIssue
-{
-    None = 0,
-
-    Weak = 1,
-
-    Reused = 2,
-
-    Old = 4,
-}
-
 /// <summary>One login's password assessed.</summary>
 public sealed record LoginHealth(
     VaultAccount Account,
@@ -59,7 +46,7 @@ public static class PasswordHealth
 
         // Skipped logins never reach the reuse counts, so a deleted account cannot mark a live
         // login as reused.
-        var entries = accounts.Where(a => !a.IsDeleted)
+        var entries = accounts.Where(a => a.DeletedAt == null)
             .SelectMany(a => a.Logins.Where(l => !string.IsNullOrEmpty(l.Password))
                 .Select(l => (Account: a, Login: l)))
             .ToList();
