@@ -248,7 +248,7 @@ public partial class BackupView : UserControl
             OpenBusy.Visibility = Visibility.Collapsed;
         }
 
-        if (result.Status == VaultStore.ReadStatus.NoPassword)
+        if (result.Status == VaultStore.ReadStatus.OtherWindowsUser)
         {
             SetStatus(RestoreStatus,
                 "This vault has no master password, so only the Windows account that created it "
@@ -257,7 +257,7 @@ public partial class BackupView : UserControl
             return;
         }
 
-        if (result.Status == VaultStore.ReadStatus.PasswordRequired)
+        if (result.Status == VaultStore.ReadStatus.NeedsPassword)
         {
             VaultStore.ReadResult? opened = null;
             var prompt = new SecretPromptDialog(

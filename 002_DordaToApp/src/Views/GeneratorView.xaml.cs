@@ -32,7 +32,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
         _o = App.Session.Settings.Generator;
 
         ModeChars.IsChecked = _o.Mode == GeneratorMode.Characters;
-        ModeWords.IsChecked = _o.Mode == GeneratorMode.Words;
+        ModeWords.IsChecked = _o.Mode == GeneratorMode.Passphrase;
         // The slider tops out at 64 while the typed length may go up to 128; a length of 100 puts
         // the slider at 64 and the box at 100.
         LengthSlider.Value = global::System.Math.Min(_o.Length, 64);
@@ -102,7 +102,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
 
     void Read()
     {
-        _o.Mode = ModeWords.IsChecked == true ? GeneratorMode.Words : GeneratorMode.Characters;
+        _o.Mode = ModeWords.IsChecked == true ? GeneratorMode.Passphrase : GeneratorMode.Characters;
         // Text that does not parse leaves the saved length unchanged instead of failing.
         if (int.TryParse(LengthBox.Text, out var len))
             _o.Length = global::System.Math.Clamp(len, 4, 128);
@@ -128,7 +128,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
 
     public void Generate()
     {
-        var words = _o.Mode == GeneratorMode.Words;
+        var words = _o.Mode == GeneratorMode.Passphrase;
         CharsPanel.Visibility = words ? Visibility.Collapsed : Visibility.Visible;
         WordsPanel.Visibility = words ? Visibility.Visible : Visibility.Collapsed;
         WordsText.Text = _o.Words.ToString();

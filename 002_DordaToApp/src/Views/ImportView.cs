@@ -26,17 +26,17 @@ public sealed class ColumnRow
     public static readonly List<FieldChoice> AllChoices =
     [
         new FieldChoice(ImportField.Ignore, "Don't import"),
-        new FieldChoice(ImportField.Name, "Account name"),
-        new FieldChoice(ImportField.Url, "Website"),
+        new FieldChoice(ImportField.AccountName, "Account name"),
+        new FieldChoice(ImportField.Website, "Website"),
         new FieldChoice(ImportField.Username, "Username"),
         new FieldChoice(ImportField.Email, "Email"),
         new FieldChoice(ImportField.Password, "Password"),
         new FieldChoice(ImportField.Notes, "Notes"),
         new FieldChoice(ImportField.Category, "Category / folder"),
         new FieldChoice(ImportField.Tags, "Tags"),
-        new FieldChoice(ImportField.Favourite, "Favourite (yes/1)"),
-        new FieldChoice(ImportField.CustomText, "Custom field"),
-        new FieldChoice(ImportField.CustomHidden, "Hidden custom field"),
+        new FieldChoice(ImportField.Favorite, "Favourite (yes/1)"),
+        new FieldChoice(ImportField.CustomField, "Custom field"),
+        new FieldChoice(ImportField.HiddenCustomField, "Hidden custom field"),
     ];
 
     public List<FieldChoice> Choices => AllChoices;
@@ -165,7 +165,7 @@ public partial class ImportView : UserControl
             .FirstOrDefault(s => s.Length > 0) ?? "";
 
         bool secret = c.Field == ImportField.Password
-                   || c.Field == ImportField.CustomHidden
+                   || c.Field == ImportField.HiddenCustomField
                    || c.Header.Contains("pass", StringComparison.OrdinalIgnoreCase);
         if (secret)
         {
@@ -253,7 +253,7 @@ public partial class ImportView : UserControl
         // dialog defaults to No.
         if (App.Session.Settings.SafetyBackups)
         {
-            var backupError = App.Session.TrySafetyBackup(SafetyReason.Import);
+            var backupError = App.Session.TrySafetyBackup(SafetyReason.BeforeImport);
             if (backupError is not null
                 && MessageBox.Show(Window.GetWindow(this),
                        "A safety copy of your vault couldn't be made before the import:\n" + backupError + "\n\nImport anyway?",

@@ -112,7 +112,7 @@ namespace DordaTo.App.Views
 
         private void SetPw_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new PasswordDialog(PasswordDialog.Mode.Set, showRecoveryKey: true)
+            var dlg = new PasswordDialog(PasswordDialog.Mode.Set)
             {
                 Owner = _main,
                 Title = "Set master password",
@@ -127,7 +127,7 @@ namespace DordaTo.App.Views
 
         private void ChangePw_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new PasswordDialog(PasswordDialog.Mode.Change, showRecoveryKey: true)
+            var dlg = new PasswordDialog(PasswordDialog.Mode.Change)
             {
                 Owner = _main,
                 Title = "Change master password",
@@ -140,7 +140,7 @@ namespace DordaTo.App.Views
 
         private void NewRk_Click(object sender, RoutedEventArgs e)
         {
-            var confirm = new PasswordDialog(PasswordDialog.Mode.Confirm, showRecoveryKey: true)
+            var confirm = new PasswordDialog(PasswordDialog.Mode.Confirm)
             {
                 Owner = _main,
                 Title = "Create new recovery key",
@@ -155,7 +155,7 @@ namespace DordaTo.App.Views
 
         private void RemovePw_Click(object sender, RoutedEventArgs e)
         {
-            var check = new PasswordDialog(PasswordDialog.Mode.Confirm, showRecoveryKey: true)
+            var check = new PasswordDialog(PasswordDialog.Mode.Confirm)
             {
                 Owner = _main,
                 Title = "Remove master password",
