@@ -112,4 +112,17 @@ public class PasswordTests
         login.ChangePassword(null);
         Assert.Null(login.PasswordChanged);
     }
+
+    [Theory]
+    [InlineData("argon2id;m=1024;t=1;p=1", true)]
+    [InlineData("argon2id;m=16;t=1;p=4", false)]
+    [InlineData("argon2id;m=2097152;t=1;p=1", false)]
+    [InlineData("argon2id;m=1024;t=0;p=1", false)]
+    [InlineData("argon2i;m=1024;t=1;p=1", false)]
+    [InlineData("argon2id;t=1;m=1024;p=1", false)]
+    public void KdfSettingsReadFromAFileAreBounded(string text, bool accepted)
+    {
+        if (accepted) Assert.Equal(new KdfParams(1024, 1, 1), KdfParams.Parse(text));
+        else Assert.Throws<VaultFormatException>(() => KdfParams.Parse(text));
+    }
 }
