@@ -85,12 +85,12 @@ public partial class VaultView : System.Windows.Controls.UserControl
 
     private void Filter_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (AccountList != null && e.AddedItems.Count > 0) ShowList();
+        if (e.AddedItems.Count > 0) ShowList();
     }
 
     private void Search_Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-        if (AccountList != null) ShowList(AccountList.SelectedItem as VaultAccount);
+        ShowList(AccountList.SelectedItem as VaultAccount);
     }
 
     private void Account_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => ShowDetail();
