@@ -556,7 +556,10 @@ public sealed class VaultStore
         // secure_delete overwrites freed content with zeros; DELETE journal mode keeps everything
         // in the one .db file, with no WAL side files left beside it.
         cmd.CommandText = "PRAGMA secure_delete = ON; PRAGMA journal_mode = DELETE;";
-        cmd.ExecuteNonQuery();
+        // Should the pragmas fail, the connection is already open: disposing it releases the
+        // file's handle, so the file can still be deleted.
+        try { cmd.ExecuteNonQuery(); }
+        catch { c.Dispose(); throw; }
         return c;
     }
 
