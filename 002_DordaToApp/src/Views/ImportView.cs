@@ -76,9 +76,9 @@ public partial class ImportView : UserControl
         InitializeComponent();
         PreviewKeyDown += (_, e) =>
         {
-            // Enter inside an open field dropdown is left to the ComboBox so it can commit the
-            // choice.
-            if (e.Key == Key.Enter && !AnyDropDownOpen())
+            // Escape leaves the screen; inside an open field dropdown it is left to the ComboBox
+            // so it can close the list.
+            if (e.Key == Key.Escape && !AnyDropDownOpen())
             {
                 e.Handled = true;
                 _main.ShowVault();
@@ -86,8 +86,8 @@ public partial class ImportView : UserControl
         };
     }
 
-    /// <summary>Enter on an open dropdown picks a column's field; closing a screen while one is
-    /// open just shuts the dropdown.</summary>
+    /// <summary>Escape on an open dropdown just shuts the dropdown, rather than closing the
+    /// screen.</summary>
     private bool AnyDropDownOpen()
     {
         return Keyboard.FocusedElement is ComboBoxItem

@@ -36,10 +36,10 @@ namespace DordaTo.App.Views
             // Before a store is open the path shown is the default one.
             PathText.Text = S.Store?.Path ?? VaultStore.DefaultPath;
             RefreshPasswordSection();
-            // Enter jumps back to the vault, except while one of the comboboxes is open and Enter is how you pick an option.
+            // Escape jumps back to the vault, except while one of the comboboxes is open and Escape closes its list.
             PreviewKeyDown += (_, e) =>
             {
-                if (e.Key == Key.Enter && !AnyDropDownOpen())
+                if (e.Key == Key.Escape && !AnyDropDownOpen())
                 {
                     e.Handled = true;
                     _main.ShowVault();
