@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using Konscious.Security.Cryptography;
-
 namespace DordaTo.Core;
 
 /// <summary>
