@@ -44,17 +44,17 @@ namespace DordaTo.App
                 return;
             }
             DispatcherUnhandledException += OnUiException;
-            var relaunch = AppSettings.Load();
+            var settings = AppSettings.Load();
             // Handy for screenshots: set the WHV_THEME environment variable to a theme name.
             if (System.Enum.TryParse(System.Environment.GetEnvironmentVariable("WHV_THEME"), out AppTheme forced))
-                relaunch.Theme = forced;
+                settings.Theme = forced;
             // Replaced before any window exists, so every view reads the loaded settings rather
             // than the defaults.
-            Session = new Session(relaunch);
+            Session = new Session(settings);
             base.OnStartup(e);
             // Installed after base.OnStartup and before ExtendThemeStyles, because the icon and
             // bump styles are based on the theme's styles and the IconFont resource.
-            BrandTheme.Install(this, relaunch.Theme);
+            BrandTheme.Install(this, settings.Theme);
             ExtendThemeStyles();
             var window = new MainWindow();
             MainWindow = window;

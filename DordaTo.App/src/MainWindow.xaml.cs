@@ -76,13 +76,13 @@ namespace DordaTo.App
             {
                 // Refuse to start rather than open blank and risk overwriting real data.
                 var last = SafetyBackups.List().FirstOrDefault();
-                var newest = last is null ? "" :
+                var hint = last is null ? "" :
                     $"\n\nSafety copies of your vault are in:\n{SafetyBackups.Folder}" +
                     $"\nTo go back to one, close GalvoNor Vault, move vault.db somewhere else, " +
                     $"then copy the newest safety copy ({System.IO.Path.GetFileName(last.Path)}) into the vault folder and rename it vault.db.";
                 // Any of the three open failures ends here and the window closes without creating
                 // or touching a vault.
-                MessageBox.Show(this, $"Your vault file could not be opened:\n{ex.Message}\n\n{path}\n\nThe file has not been changed.{newest}",
+                MessageBox.Show(this, $"Your vault file could not be opened:\n{ex.Message}\n\n{path}\n\nThe file has not been changed.{hint}",
                     "GalvoNor Vault", MessageBoxButton.OK, MessageBoxImage.Error);
                 Close();
                 return;

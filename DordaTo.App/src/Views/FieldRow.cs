@@ -39,9 +39,9 @@ public sealed class FieldRow : UserControl
     {
         _label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         _value = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 14 };
-        var magic = (Style)Application.Current.Resources["IconButton"];
-        _show = new Button { Style = magic, Content = "\uE890" };
-        _copy = new Button { Style = magic, Content = "\uE8C8", ToolTip = "Copy" };
+        var iconStyle = (Style)Application.Current.Resources["IconButton"];
+        _show = new Button { Style = iconStyle, Content = "\uE890" };
+        _copy = new Button { Style = iconStyle, Content = "\uE8C8", ToolTip = "Copy" };
         _show.Click += (_, _) => { _revealed = !_revealed; Refresh(); };
         // Copy goes through the host window with the raw Value, so it copies the real secret even
         // while the row is masked; an empty label falls back to "Value".
