@@ -160,9 +160,9 @@ public static class MegaBackup
         try
         {
             using var fs = File.OpenRead(path);
-            Span<byte> head = stackalloc byte[8];
+            Span<byte> head = stackalloc byte[Magic.Length];
             // Files shorter than 8 bytes return false rather than throwing.
-            return fs.ReadAtLeast(head, 8, throwOnEndOfStream: false) == 8
+            return fs.ReadAtLeast(head, Magic.Length, throwOnEndOfStream: false) == Magic.Length
                 && head.SequenceEqual(Magic);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -89,7 +89,7 @@ public sealed class VaultStore
             SetMeta(c, tx, "format", System.Text.Encoding.UTF8.GetBytes(FormatName));
             SetMeta(c, tx, "version", System.Text.Encoding.UTF8.GetBytes(FormatVersion.ToString()));
             SetMeta(c, tx, "vault_id", vault._vaultId);
-            vault._key = VaultCrypto.RandomBytes(32);
+            vault._key = VaultCrypto.RandomBytes(VaultCrypto.KeySize);
             recoveryKey = string.IsNullOrEmpty(masterPassword)
                 ? vault.WriteWindowsWrap(c, tx)
                 : vault.WritePasswordWrap(c, tx, masterPassword, kdf ?? KdfParams.Default);
@@ -153,7 +153,7 @@ public sealed class VaultStore
             var key = VaultCrypto.DpapiUnprotect(meta["dpapi_key"]);
             // A vault key is always 32 bytes; any other length means the unwrap produced something
             // that isn't this vault's key.
-            if (key.Length != 32) return false;
+            if (key.Length != VaultCrypto.KeySize) return false;
             _key = key;
             return true;
         }

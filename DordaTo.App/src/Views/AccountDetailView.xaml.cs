@@ -31,7 +31,7 @@ namespace DordaTo.App.Views
                 TrashBanner.Visibility = Visibility.Visible;
                 // Shown as thirty days after deletion: trashed on 1 Mar, the page says 31 Mar, in
                 // local time.
-                var goes = deleted.AddDays(30).ToLocalTime();
+                var goes = deleted.AddDays(VaultAccount.TrashDays).ToLocalTime();
                 TrashText.Text = $"In the Trash since {deleted.ToLocalTime():d MMM yyyy}. It will be deleted for good on {goes:d MMM yyyy} unless you restore it.";
             }
             Avatar.Background = AvatarBrushConverter.For(a.Name);
