@@ -35,7 +35,7 @@ public partial class BackupPasswordDialog : Window
             NativeMethods.SetHideFromCapture(hwnd, App.Session.Settings.HideFromScreenCapture);
         };
         // Focus goes to whichever password box the chosen option shows.
-        Loaded += (_, _) => (UseMaster.IsChecked == true ? (System.Windows.Controls.Control)Master : New1).Focus();
+        Loaded += (_, _) => (UseMaster.IsChecked == true ? Master : New1).Focus();
     }
 
     /// <summary>Use the vault's own master password rather than making one up for the backup.</summary>

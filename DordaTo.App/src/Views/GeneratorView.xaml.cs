@@ -7,7 +7,7 @@ using DordaTo.Core;
 namespace DordaTo.App.Views;
 
 /// <summary>The password generator panel.</summary>
-public partial class GeneratorPanel : global::System.Windows.Controls.UserControl
+public partial class GeneratorPanel : UserControl
 {
     /// <summary>
     /// Holds the shared generator settings object itself, so every change made here updates the
@@ -21,7 +21,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
     private bool _loading = true;
 
     /// <summary>Fired after the user copies what is currently generated.</summary>
-    public event global::System.Action<string>? Copied;
+    public event Action<string>? Copied;
 
     /// <summary>The password currently shown in the field.</summary>
     public string Current => Output.Text;
@@ -35,7 +35,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
         ModeWords.IsChecked = _o.Mode == GeneratorMode.Passphrase;
         // The slider tops out at 64 while the typed length may go up to 128; a length of 100 puts
         // the slider at 64 and the box at 100.
-        LengthSlider.Value = global::System.Math.Min(_o.Length, 64);
+        LengthSlider.Value = Math.Min(_o.Length, 64);
         LengthBox.Text = _o.Length.ToString();
         Upper.IsChecked = _o.Upper;
         Lower.IsChecked = _o.Lower;
@@ -69,7 +69,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
         Generate();
     }
 
-    void Length_Changed(object sender, global::System.Windows.RoutedPropertyChangedEventArgs<double> e)
+    void Length_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (_loading) return;
         // Moving the slider overwrites any typed length above 64, since the slider can only report
@@ -88,12 +88,12 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
     {
         // Text that is not a number keeps the saved length; a number is clamped to 4..128, so 200
         // becomes 128 and 2 becomes 4.
-        var num = int.TryParse(LengthBox.Text, out var l) ? global::System.Math.Clamp(l, 4, 128) : _o.Length;
+        var num = int.TryParse(LengthBox.Text, out var l) ? Math.Clamp(l, PasswordGenerator.MinLength, PasswordGenerator.MaxLength) : _o.Length;
         LengthBox.Text = num.ToString();
         // Guards the slider update so that Length_Changed does not write the slider's capped value
         // back into the box.
         _loading = true;
-        LengthSlider.Value = global::System.Math.Min(num, 64);
+        LengthSlider.Value = Math.Min(num, 64);
         _loading = false;
         _o.Length = num;
         Save();
@@ -105,7 +105,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
         _o.Mode = ModeWords.IsChecked == true ? GeneratorMode.Passphrase : GeneratorMode.Characters;
         // Text that does not parse leaves the saved length unchanged instead of failing.
         if (int.TryParse(LengthBox.Text, out var len))
-            _o.Length = global::System.Math.Clamp(len, 4, 128);
+            _o.Length = Math.Clamp(len, PasswordGenerator.MinLength, PasswordGenerator.MaxLength);
         _o.Upper = Upper.IsChecked == true;
         _o.Lower = Lower.IsChecked == true;
         _o.Digits = Digits.IsChecked == true;
@@ -160,7 +160,7 @@ public partial class GeneratorPanel : global::System.Windows.Controls.UserContro
 }
 
 /// <summary>The standalone generator screen with a history of what was copied.</summary>
-public partial class GeneratorView : global::System.Windows.Controls.UserControl
+public partial class GeneratorView : UserControl
 {
     private readonly MainWindow _main;
 

@@ -10,7 +10,7 @@ namespace DordaTo.App.Views;
 public sealed record HealthRow(string AccountId, string AccountName, string LoginLabel, string Problems);
 
 /// <summary>Password health: weak, reused and stale logins in one list.</summary>
-public partial class HealthView : global::System.Windows.Controls.UserControl
+public partial class HealthView : System.Windows.Controls.UserControl
 {
     private readonly MainWindow _main;
 
