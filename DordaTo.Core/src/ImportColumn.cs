@@ -8,6 +8,6 @@ public sealed class ImportColumn
     /// </summary>
     public int Index { get; init; }
     public string Header { get; init; } = "";
-    /// <summary>What the column is; Skip = not imported.</summary>
+    /// <summary>What the column is; Ignore = not imported.</summary>
     public ImportField Field { get; set; }
 }

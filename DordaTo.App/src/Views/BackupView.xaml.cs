@@ -268,7 +268,7 @@ public partial class BackupView : UserControl
                 "Open",
                 secret =>
                 {
-                    // This runs on the UI thread each time the dialog's Open button is pressed.
+                    // This runs on a worker thread each time the dialog's Open button is pressed.
                     // Any status other than Ok is shown as a wrong secret.
                     var r = VaultStore.ReadVaultFile(path, store, secret);
                     if (r.Status == VaultStore.ReadStatus.Ok) { opened = r; return null; }
