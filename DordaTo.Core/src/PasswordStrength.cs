@@ -33,14 +33,14 @@ public static class PasswordStrength
         {
             var c = password[i];
             var repeat = i > 0 && password[i - 1] == c;
-            var sequence = i > 0 && System.Math.Abs(c - password[i - 1]) == 1;
+            var sequence = i > 0 && Math.Abs(c - password[i - 1]) == 1;
             // A repeated character counts a quarter and a neighbouring code point counts half. For
             // example, "aab" scores 1 + 0.25 + 0.5 = 1.75 characters.
             effective += repeat ? 0.25 : sequence ? 0.5 : 1.0;
         }
         // Max(pool, 1) keeps Log2 finite. A pool of 26 gives about 4.7 bits per effective
         // character.
-        var entropy = effective * System.Math.Log2(System.Math.Max(pool, 1));
+        var entropy = effective * Math.Log2(Math.Max(pool, 1));
 
         var level = entropy switch
         {
@@ -54,7 +54,7 @@ public static class PasswordStrength
         return new StrengthResult(level, label, entropy);
     }
 
-    private static readonly System.Collections.Generic.HashSet<string> Common = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Common = new(StringComparer.OrdinalIgnoreCase)
     {
         "password", "123456", "12345678", "123456789", "qwerty", "abc123", "letmein", "welcome",
         "iloveyou", "admin", "monkey", "dragon", "football", "baseball", "sunshine", "princess",
